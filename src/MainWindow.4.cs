@@ -1,0 +1,24 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Windows;
+using V = Crm.RemoteControl.MaterialVisuals;
+
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using Crm.RemoteControl.Client;
+using HPPH;
+using System.Windows.Threading;
+using System.Net.Http;
+using System.Net.Http.Json;
+
+namespace Crm.RemoteControl;
+
+public sealed partial class MainWindow : Window
+{
+    /// <summary>
+    /// Record with value equality; DeviceName defaults to null so it must stay last, and LastSeenAt
+    /// and SoftwareVersion may be null when unknown.
+    /// </summary>
+    private sealed record SavedComputer(string Id, string DeviceId, string Name, int Slot, bool Automatic,
+        string Availability, DateTimeOffset? LastSeenAt, string? SoftwareVersion, string? DeviceName = null);
+}
