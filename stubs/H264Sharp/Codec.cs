@@ -7,12 +7,12 @@ namespace H264Sharp;
 
 public enum ImageFormat { Bgra }
 
-/// <summary>Decoder outcome; any value but dsErrorFree means the bitstream was refused.</summary>
-public enum DecodingState { dsErrorFree = 0, dsBitstreamError = 4 }
+/// <summary>Decoder outcome; any value but Clean means the bitstream was refused.</summary>
+public enum DecodeState { Clean = 0, Corrupt = 4 }
 
 /// <summary>A decoded I420 picture inside the decoder's input buffer, valid until that buffer
 /// changes.</summary>
-public readonly struct YUVImagePointer(byte[] buffer, int offset, int width, int height)
+public readonly struct DecodedPicture(byte[] buffer, int offset, int width, int height)
 {
     public int Width => width;
     public int Height => height;
@@ -81,23 +81,23 @@ public sealed class H264Decoder : IDisposable
 
     public void Initialize() => ready = true;
 
-    /// <summary>Reads one frame; false with dsErrorFree when there is nothing to show, false with
-    /// dsBitstreamError when the frame is shorter than its header or does not fit its size.</summary>
-    public bool Decode(byte[] encoded, int offset, int count, out DecodingState state, out YUVImagePointer yuv)
+    /// <summary>Reads one frame; false with Clean when there is nothing to show, false with
+    /// Corrupt when the frame is shorter than its header or does not fit its size.</summary>
+    public bool Decode(byte[] encoded, int offset, int count, out DecodeState state, out DecodedPicture yuv)
     {
         if (!ready) throw new InvalidOperationException("The decoder is not initialised.");
         ReadOnlySpan<byte> data = encoded.AsSpan(offset, count);
         yuv = default;
-        state = DecodingState.dsErrorFree;
+        state = DecodeState.Clean;
         if (count == 0) return false;
         int width = count < 8 ? 0 : BinaryPrimitives.ReadInt32LittleEndian(data);
         int height = count < 8 ? 0 : BinaryPrimitives.ReadInt32LittleEndian(data[4..]);
         if (width <= 0 || height <= 0 || count - 8 != Codec.I420Length(width, height))
         {
-            state = DecodingState.dsBitstreamError;
+            state = DecodeState.Corrupt;
             return false;
         }
-        yuv = new YUVImagePointer(encoded, offset + 8, width, height);
+        yuv = new DecodedPicture(encoded, offset + 8, width, height);
         return true;
     }
 
@@ -106,7 +106,7 @@ public sealed class H264Decoder : IDisposable
 
 public static class Converter
 {
-    public static void Yuv2Rgb(YUVImagePointer yuv, RgbImage rgb)
+    public static void Yuv2Rgb(DecodedPicture yuv, RgbImage rgb)
     {
         int width = yuv.Width, height = yuv.Height, chromaWidth = (width + 1) / 2;
         if (width != rgb.Width || height != rgb.Height) throw new ArgumentException("Image sizes differ.");

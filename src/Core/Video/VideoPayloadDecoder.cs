@@ -8,14 +8,14 @@ public static class VideoPayloadDecoder
     /// into <paramref name="encodedPayload"/>, which grows only when too small and which the
     /// decoded picture points into. False when the decoder has no picture yet.</summary>
     public static bool Decode(H264Decoder decoder, byte[] data, ref byte[] encodedPayload,
-                              out DecodingState state, out YUVImagePointer decoded)
+                              out DecodeState state, out DecodedPicture decoded)
     {
         if (data.Length < 9) throw new InvalidDataException("Paquet vidéo invalide.");
         int count = data.Length - 9;
         if (encodedPayload.Length < count) encodedPayload = new byte[count];
         data.AsSpan(9).CopyTo(encodedPayload);
         bool picture = decoder.Decode(encodedPayload, 0, count, out state, out decoded);
-        if (state != DecodingState.dsErrorFree) throw new InvalidDataException("Flux vidéo invalide.");
+        if (state != DecodeState.Clean) throw new InvalidDataException("Flux vidéo invalide.");
         return picture;
     }
 }
