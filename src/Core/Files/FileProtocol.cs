@@ -1,4 +1,6 @@
 using System.Security.Cryptography;
+using System.Text.Json;
+using Crm.RemoteControl.Transport;
 
 namespace Crm.RemoteControl.Files;
 
@@ -17,4 +19,26 @@ public sealed record FileEntry(string Name, string Path, bool Directory, long Le
 public static class FileProtocol
 {
     public static string Id() => Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
+
+    /// <summary>[12] + UTF-8 JSON of the command.</summary>
+    public static byte[] Request(FileCommand command) => Packet(WireProtocol.FileRequest, command);
+
+    /// <summary>[13] + UTF-8 JSON of the reply.</summary>
+    public static byte[] Response(FileReply reply) => Packet(WireProtocol.FileResponse, reply);
+
+    public static FileCommand ReadRequest(byte[] packet) => Read<FileCommand>(WireProtocol.FileRequest, packet);
+
+    public static FileReply ReadResponse(byte[] packet) => Read<FileReply>(WireProtocol.FileResponse, packet);
+
+    private static byte[] Packet<T>(byte type, T value) => [type, .. JsonSerializer.SerializeToUtf8Bytes(value)];
+
+    private static T Read<T>(byte type, byte[] packet)
+    {
+        if (packet.Length < 2 || packet[0] != type) throw new InvalidDataException("Paquet de fichiers invalide.");
+        try
+        {
+            return JsonSerializer.Deserialize<T>(packet.AsSpan(1)) ?? throw new InvalidDataException("Paquet de fichiers invalide.");
+        }
+        catch (JsonException cause) { throw new InvalidDataException("Paquet de fichiers invalide.", cause); }
+    }
 }
