@@ -20,4 +20,15 @@ public static class RemoteInput
         BinaryPrimitives.WriteInt32LittleEndian(packet.AsSpan(10), value);
         return packet;
     }
+
+    /// <summary>Reads a packet that Packet wrote: kind 0..7, a move's x and y in 0..65535.</summary>
+    public static (int Kind, int X, int Y, int Value) Read(byte[] packet)
+    {
+        if (packet.Length != Length || packet[0] != WireProtocol.Input || packet[1] > 7)
+            throw new InvalidDataException("Saisie distante invalide.");
+        int x = BinaryPrimitives.ReadInt32LittleEndian(packet.AsSpan(2)), y = BinaryPrimitives.ReadInt32LittleEndian(packet.AsSpan(6));
+        if (packet[1] == 0 && (x is < 0 or > 65535 || y is < 0 or > 65535))
+            throw new InvalidDataException("Saisie distante invalide.");
+        return (packet[1], x, y, BinaryPrimitives.ReadInt32LittleEndian(packet.AsSpan(10)));
+    }
 }
