@@ -15,9 +15,12 @@ public sealed class ServiceFixture : IAsyncLifetime
     /// <summary>The stand-in's origin, e.g. http://127.0.0.1:41234/.</summary>
     public string Origin { get; private set; } = "";
 
+    /// <summary>The stand-in's update folder (--updates): no update until a test writes a manifest.</summary>
+    public string Updates { get; } = Directory.CreateTempSubdirectory("remote-control-updates").FullName;
+
     public async Task InitializeAsync()
     {
-        server = CrmServer.Build(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning"]);
+        server = CrmServer.Build(["--urls", "http://127.0.0.1:0", "--updates", Updates, "--Logging:LogLevel:Default=Warning"]);
         await server.StartAsync();
         Origin = server.Urls.Single() + "/";
     }

@@ -1,6 +1,7 @@
 // Stand-in for the product's web service (origin), not the service: a plain in-memory server that
 // lets the console run on this machine. Licence and identity endpoints always refuse; every other
-// endpoint trusts the X-Device-Id header. Start: dotnet run --project stubs/CrmServer -- --urls http://127.0.0.1:5080
+// endpoint but updates/latest trusts the X-Device-Id header.
+// Start: dotnet run --project stubs/CrmServer -- --urls http://127.0.0.1:5080 [--updates <folder>]
 using System.Text.Json;
 
 namespace Crm.RemoteControl.Stubs;
@@ -147,7 +148,32 @@ public static class CrmServer
             return store.Computers(c.Device);
         });
         Post("updates/prepare", c => new { ready = !store.Hosted(c.Device).Any() });
-        Post("updates/latest", c => new { });
+        // Answered without a device: the update folder given at start (--updates <folder>) holds
+        // {channel}.json = {"version": "…", "file": "…"} beside the file it names, served under
+        // /updates/files/. Without the folder, or for another channel, there is no update ({}).
+        var updates = app.Configuration["updates"];
+        app.MapPost("/api/updates/latest", async (HttpContext context) =>
+        {
+            using var body = await JsonDocument.ParseAsync(context.Request.Body, default, context.RequestAborted);
+            var channel = body.RootElement.TryGetProperty("channel", out var value) ? value.GetString() ?? "" : "";
+            var manifest = Path.Combine(updates ?? "", channel + ".json");
+            if (updates is null || channel.Length == 0 || !channel.All(char.IsAsciiLetter) || !File.Exists(manifest))
+                return Results.Json(new { });
+            using var entry = JsonDocument.Parse(File.ReadAllText(manifest));
+            var name = Path.GetFileName(entry.RootElement.GetProperty("file").GetString()!);
+            var content = File.ReadAllBytes(Path.Combine(updates, name));
+            return Results.Json(new
+            {
+                version = entry.RootElement.GetProperty("version").GetString(),
+                url = $"{context.Request.Scheme}://{context.Request.Host}/updates/files/{Uri.EscapeDataString(name)}",
+                sizeBytes = content.LongLength,
+                sha256 = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(content))
+            });
+        });
+        app.MapGet("/updates/files/{name}", (string name) =>
+            updates is not null && File.Exists(Path.Combine(updates, Path.GetFileName(name)))
+                ? Results.File(Path.GetFullPath(Path.Combine(updates, Path.GetFileName(name))), "application/octet-stream")
+                : Results.NotFound());
 
         AccessRequest Request(Call c, bool viewer) =>
             store.Requests.TryGetValue(c.Text("id"), out var request) && (viewer ? request.ViewerId : request.HostId) == c.Device.Id
