@@ -132,7 +132,7 @@ public sealed partial class MainWindow : Window
         };
         AutomationProperties.SetName(settingsButton, "Settings");
         Grid.SetColumn(settingsButton, 1);
-        settingsButton.Click += (_, _) => new PreferencesWindow(this).ShowDialog();
+        settingsButton.Click += (_, _) => ShowOptions();
         accountGrid.Children.Add(settingsButton);
         navBottom.Children.Add(accountGrid);
         navBottom.Children.Add(accountSubscription);

@@ -112,7 +112,7 @@ public sealed partial class MainWindow : Window
         // turned off.
         if (CodecRuntime.IsEnabled)
         {
-            await StopHostingAsync(stopTray: true);
+            await StopHostingAsync(stopService: true);
             CodecRuntime.Disable();
             status.Text = L.T("Vidéo désactivée.");
             return;
@@ -223,7 +223,7 @@ public sealed partial class MainWindow : Window
         ShowUpdateProgress(L.T("Installation de la mise à jour…"),working:true);
         // Hosting and tray are stopped before the installer starts, and AllowShutdown is called
         // before Close.
-        await StopHostingAsync(stopTray:true);
+        await StopHostingAsync(stopService: true);
         // Portable mode uses its own launcher for the running executable; otherwise the installer
         // runs silently with no restart.
         var process=quick

@@ -1,12 +1,10 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Windows;
-using V = Crm.RemoteControl.MaterialVisuals;
 
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using Crm.RemoteControl.Client;
-using HPPH;
 using System.Windows.Threading;
 using System.Net.Http;
 using System.Net.Http.Json;

@@ -37,7 +37,7 @@ public sealed partial class MainWindow : Window
         var connectedId = savedComputer?.DeviceId ?? (remoteId ?? targetId.Text).Trim();
         // Matching is ordinal and case-sensitive, so IDs that differ only in case open separate
         // viewers.
-        var existing = Application.Current?.Windows.OfType<ViewerWindow>().FirstOrDefault(window => string.Equals(window.ConnectionId, connectedId, StringComparison.Ordinal));
+        var existing = Application.Current?.Windows.OfType<ViewerWindow>().FirstOrDefault(window => string.Equals(window.RemoteId, connectedId, StringComparison.Ordinal));
         if (existing is not null)
         {
             if (existing.WindowState == WindowState.Minimized) existing.WindowState = WindowState.Normal;

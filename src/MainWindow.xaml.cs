@@ -121,21 +121,11 @@ public sealed partial class MainWindow : Window
             Foreground = Brush("#172033"),
             BorderThickness = new Thickness(0)
         };
-        var syncing = false;
-        void SetVisible(bool value)
-        {
-            visible.Visibility = value ? Visibility.Visible : Visibility.Collapsed;
-            password.Visibility = value ? Visibility.Collapsed : Visibility.Visible;
-            ((TextBlock)toggle.Content).Text = value ? "\uED1A" : "\uE890";
-        }
-        // The syncing flag stops each handler from re-firing the other. Without it, setting
-        // Password raises TextChanged and setting Text raises PasswordChanged.
-        password.PasswordChanged += (_, _) => { if (!syncing) { syncing = true; visible.Text = password.Password; syncing = false; } };
-        // Edits in the plain-text box are copied back, so the PasswordBox always holds the value
-        // the caller reads.
-        visible.TextChanged += (_, _) => { if (!syncing) { syncing = true; password.Password = visible.Text; syncing = false; } };
-        toggle.Click += (_, _) => SetVisible(visible.Visibility != Visibility.Visible);
-        SetVisible(false);
+        var state = new PasswordRevealState { visible = visible, password = password, toggle = toggle };
+        password.PasswordChanged += state.OnPasswordChanged;
+        visible.TextChanged += state.OnVisibleTextChanged;
+        toggle.Click += state.OnToggleClick;
+        state.SetRevealed(false);
         Grid.SetColumn(toggle, 1);
         row.Children.Add(toggle);
         return row;

@@ -171,7 +171,7 @@ public sealed class FileTransferWindow : Window
             var bar = new DockPanel { Margin = new Thickness(0, 0, 0, 8) };
             DockPanel.SetDock(address, Dock.Left); bar.Children.Add(address); DockPanel.SetDock(refresh, Dock.Right); DockPanel.SetDock(parent, Dock.Right);
             parent.Margin = refresh.Margin = new Thickness(4, 0, 0, 0); bar.Children.Add(refresh); bar.Children.Add(parent);
-            Root.Children.Add(bar);
+            DockPanel.SetDock(bar, Dock.Top); Root.Children.Add(bar);
             var selection = new Style(typeof(DataGridCell));
             selection.Setters.Add(new Setter(BackgroundProperty, UiTheme.Blue));
             selection.Setters.Add(new Setter(ForegroundProperty, Brushes.White));

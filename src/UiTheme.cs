@@ -8,6 +8,32 @@ namespace Crm.RemoteControl;
 
 internal static class UiTheme
 {
+    public static readonly SolidColorBrush Ink = Frozen(0x17, 0x20, 0x33);
+    public static readonly SolidColorBrush Line = Frozen(0xDD, 0xE2, 0xEC);
+    public static readonly SolidColorBrush Blue = Frozen(0x5B, 0x5B, 0xD6);
+
+    private static SolidColorBrush Frozen(byte red, byte green, byte blue)
+    {
+        var brush = new SolidColorBrush(Color.FromRgb(red, green, blue));
+        brush.Freeze();
+        return brush;
+    }
+
+    public static TextBlock SectionHeader(string text)
+    {
+        var header = new TextBlock { Text = text, FontSize = 16, FontWeight = FontWeights.SemiBold, Foreground = Ink, Margin = new Thickness(0, 0, 0, 8) };
+        DockPanel.SetDock(header, Dock.Top);
+        return header;
+    }
+
+    /// <summary>Rows of a comfortable height in the window's ink, framed by its line colour.</summary>
+    public static void ConfigureList(DataGrid list)
+    {
+        list.Foreground = Ink;
+        list.BorderBrush = Line;
+        list.RowHeight = 30;
+    }
+
     /// <summary>
     /// Gives a window the shared icon when it has none, and the button style. Each call adds
     /// another merged dictionary, so calling it twice on one window stacks copies.
