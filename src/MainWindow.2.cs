@@ -19,6 +19,7 @@ public sealed partial class MainWindow : Window
     public MainWindow(bool receptionOnly = false, bool startMinimized = false, bool embedded = false)
     {
         this.embedded = embedded;
+        this.startMinimized = startMinimized;
         quick = receptionOnly;
         if (!quick)
         {

@@ -19,4 +19,10 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private sealed record SavedComputer(string Id, string DeviceId, string Name, int Slot, bool Automatic,
         string Availability, DateTimeOffset? LastSeenAt, string? SoftwareVersion, string? DeviceName = null);
+
+    /// <summary>A permanent password of this PC as the list shows it: by its label.</summary>
+    private sealed record PasswordEntry(string Id, string Label)
+    {
+        public override string ToString() => Label;
+    }
 }
