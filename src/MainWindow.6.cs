@@ -77,7 +77,7 @@ public sealed partial class MainWindow : Window
     {
         try
         {
-            var details = await crm!.PostAsync("license", new { }, stop.Token);
+            var details = await crm!.PostAsync("licence", new { }, stop.Token);
             licenceDetails = details;
             privateServerAllowed = details.TryGetProperty("privateServer", out var allowed) && allowed.ValueKind == JsonValueKind.True;
             if (details.TryGetProperty("holderName", out var holder)) accountCompany.Text = holder.GetString() ?? "";
@@ -107,21 +107,18 @@ public sealed partial class MainWindow : Window
                 var state = await crm.PostAsync("state", new { }, stop.Token);
                 SetTemporaryAccessState(state.TryGetProperty("temporaryAllowed", out var allowed) && allowed.GetBoolean(),
                     state.GetProperty("sessionActive").GetBoolean());
-                stateConnection.Succeeded();
+                stateConnection.Record(null);
                 if (stateConnectionWarning) { stateConnectionWarning = false; status.Text = ""; }
             }
             catch (OperationCanceledException) when (stop.IsCancellationRequested) { return; }
-            catch (Exception exception) when (TransientConnection.IsTransient(exception))
+            catch (Exception exception) when (exception is not OutOfMemoryException)
             {
-                if (stateConnection.Failed() && !stateConnectionWarning)
+                if (!TransientConnection.IsTransient(exception)) Diagnostics.Record("console.state", exception);
+                if (stateConnection.Record(exception) && !stateConnectionWarning)
                 {
                     stateConnectionWarning = true;
                     status.Text = L.T("Service injoignable. Nouvelle tentative en cours…");
                 }
-            }
-            catch (Exception exception) when (exception is not OutOfMemoryException)
-            {
-                Diagnostics.Record("console.state", exception);
             }
             await RefreshComputerSlotsAsync(force: false);
         }
