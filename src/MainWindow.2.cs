@@ -19,6 +19,7 @@ public sealed partial class MainWindow : Window
     public MainWindow(bool receptionOnly = false, bool startMinimized = false, bool embedded = false)
     {
         this.embedded = embedded;
+        this.startMinimized = startMinimized;
         quick = receptionOnly;
         if (!quick)
         {
@@ -132,7 +133,7 @@ public sealed partial class MainWindow : Window
         };
         AutomationProperties.SetName(settingsButton, "Settings");
         Grid.SetColumn(settingsButton, 1);
-        settingsButton.Click += (_, _) => new PreferencesWindow(this).ShowDialog();
+        settingsButton.Click += (_, _) => ShowOptions();
         accountGrid.Children.Add(settingsButton);
         navBottom.Children.Add(accountGrid);
         navBottom.Children.Add(accountSubscription);
