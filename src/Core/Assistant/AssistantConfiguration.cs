@@ -7,23 +7,14 @@ namespace Crm.RemoteControl.Assistant;
 public static class AssistantConfiguration
 {
     private const string Entry = "[mcp_servers.remote_control";
-
-    private static string TokenPath => Path.Combine(Path.GetDirectoryName(Diagnostics.LogPath)!, "assistant.token");
+    private const string TokenFile = "assistant.token";
 
     /// <summary>The saved token, or null when the connector is off.</summary>
-    public static string? Load()
-        => File.Exists(TokenPath) && File.ReadAllText(TokenPath).Trim() is { Length: > 0 } token ? token : null;
+    public static string? Load() => LocalStore.ReadText(TokenFile);
 
-    public static void Save(string token)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(TokenPath)!);
-        File.WriteAllText(TokenPath, token);
-    }
+    public static void Save(string token) => LocalStore.WriteText(TokenFile, token);
 
-    public static void Disable()
-    {
-        if (File.Exists(TokenPath)) File.Delete(TokenPath);
-    }
+    public static void Disable() => LocalStore.Delete(TokenFile);
 
     /// <summary>Writes (or removes) this connector's streamable HTTP server table in Codex's
     /// config.toml: url and a static Authorization header (http_headers), since Codex takes no

@@ -5,9 +5,7 @@ public static class Diagnostics
 {
     private static readonly object gate = new();
 
-    public static string LogPath { get; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-        "VELRILOR", "RemoteControl", "diagnostics.log");
+    private static readonly string logPath = LocalStore.PathOf("diagnostics.log");
 
     public static void Record(string area, Exception error)
     {
@@ -15,8 +13,8 @@ public static class Diagnostics
         {
             lock (gate)
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(LogPath)!);
-                File.AppendAllText(LogPath, $"{DateTime.UtcNow:O} {area} {error.GetType().Name}: " +
+                Directory.CreateDirectory(Path.GetDirectoryName(logPath)!);
+                File.AppendAllText(logPath, $"{DateTime.UtcNow:O} {area} {error.GetType().Name}: " +
                     error.Message.ReplaceLineEndings(" ") + Environment.NewLine);
             }
         }

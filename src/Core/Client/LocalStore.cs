@@ -23,6 +23,13 @@ internal static class LocalStore
         }
     }
 
+    /// <summary>The file's text, trimmed; null when the file is missing or blank.</summary>
+    public static string? ReadText(string name)
+    {
+        var path = PathOf(name);
+        return File.Exists(path) && File.ReadAllText(path).Trim() is { Length: > 0 } text ? text : null;
+    }
+
     public static void Write<T>(string name, T value) => WriteText(name, JsonSerializer.Serialize(value, JsonSerializerOptions.Web));
 
     public static void WriteText(string name, string text)
@@ -32,5 +39,10 @@ internal static class LocalStore
         File.WriteAllText(path, text);
     }
 
-    public static void Delete(string name) => File.Delete(PathOf(name));
+    /// <summary>Deleting a file that is not there, or whose folder was never made, does nothing.</summary>
+    public static void Delete(string name)
+    {
+        var path = PathOf(name);
+        if (File.Exists(path)) File.Delete(path);
+    }
 }

@@ -6,11 +6,7 @@ public static class PrivateServerPreference
     private const string FileName = "private-server.txt";
 
     /// <summary>The saved origin, or null when the managed platform is used.</summary>
-    public static string? Load()
-    {
-        var path = LocalStore.PathOf(FileName);
-        return File.Exists(path) && File.ReadAllText(path).Trim() is { Length: > 0 } origin ? origin : null;
-    }
+    public static string? Load() => LocalStore.ReadText(FileName);
 
     public static void Save(string origin) => LocalStore.WriteText(FileName, origin.Trim());
 

@@ -1,25 +1,22 @@
+using Crm.RemoteControl.Client;
+
 namespace Crm.RemoteControl.Video;
 
 /// <summary>The user's choice to turn video on, kept in a file so it holds across starts. The
 /// stand-in codec is built in, so enabling downloads nothing.</summary>
 public static class CodecRuntime
 {
-    private static readonly string choicePath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-        "VELRILOR", "RemoteControl", "video.enabled");
+    private const string ChoiceFile = "video.enabled";
 
-    public static bool IsEnabled => File.Exists(choicePath);
+    public static bool IsEnabled => File.Exists(LocalStore.PathOf(ChoiceFile));
 
-    public static async Task EnableAsync()
+    public static Task EnableAsync()
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(choicePath)!);
-        await File.WriteAllTextAsync(choicePath, "1").ConfigureAwait(false);
+        LocalStore.WriteText(ChoiceFile, "1");
+        return Task.CompletedTask;
     }
 
-    public static void Disable()
-    {
-        if (File.Exists(choicePath)) File.Delete(choicePath);
-    }
+    public static void Disable() => LocalStore.Delete(ChoiceFile);
 
     public static void EnsureReady()
     {
