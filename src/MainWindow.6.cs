@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Media;
+using Crm.Connect.RemoteControl;
 using Crm.RemoteControl.Client;
 using Crm.RemoteControl.Transport;
 using Crm.RemoteControl.Video;
@@ -13,7 +14,6 @@ namespace Crm.RemoteControl;
 
 public sealed partial class MainWindow : Window
 {
-    private const string PlatformOrigin = "https://remote-control.velrilor.com/";
     private readonly bool startMinimized;
     private bool coreWorkQueued;
 
@@ -292,7 +292,7 @@ public sealed partial class MainWindow : Window
         var reset = SettingsButton(L.T("Revenir au service VELRILOR"), () =>
         {
             PrivateServerPreference.Clear();
-            origin.Text = address.Text = PlatformOrigin;
+            origin.Text = address.Text = ManagedPlatform.Origin;
             RefreshRecentIds();
             notice.Text = L.T("Service VELRILOR rétabli.");
             return Task.CompletedTask;

@@ -39,7 +39,7 @@ public sealed partial class MainWindow : Window
 	bool compactLayout;
 	FrameworkElement? activationCodeRow;
 	readonly TextBox activationCode=new(){IsReadOnly=true,FontFamily=new FontFamily("Consolas"),FontSize=18};
-	readonly TextBox origin=new(){Text="https://remote-control.velrilor.com/"};
+	readonly TextBox origin=new(){Text=ManagedPlatform.Origin};
 	readonly TextBlock status=new(){TextWrapping=TextWrapping.Wrap};
 	readonly TextBlock deviceId=new(){Text="—",FontSize=22,FontWeight=FontWeights.SemiBold,VerticalAlignment=VerticalAlignment.Center};
 	readonly TextBox temporary=new(){Text="—",IsReadOnly=true,FontFamily=new FontFamily("Consolas"),FontSize=16};

@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Windows.Controls;
+using Crm.Connect.RemoteControl;
 using Crm.RemoteControl.Client;
 
 namespace Crm.RemoteControl.Windows;
@@ -17,7 +18,6 @@ public sealed record UpdateManifest(string Version, string Url, long SizeBytes, 
 /// </summary>
 public sealed class SoftwareUpdates(bool portable = false)
 {
-    private const string DefaultOrigin = "https://remote-control.velrilor.com/";
     private static readonly HttpClient http = new();
     private string? target;
 
@@ -27,7 +27,7 @@ public sealed class SoftwareUpdates(bool portable = false)
     /// <summary>The offered update when it is newer than version, else null.</summary>
     public async Task<UpdateManifest?> CheckAsync(string version, CancellationToken cancellation)
     {
-        using var client = new CrmClient(PrivateServerPreference.Load() ?? DefaultOrigin);
+        using var client = new CrmClient(PrivateServerPreference.Load() ?? ManagedPlatform.Origin);
         var answer = await client.PostAsync("updates/latest", new { channel = portable ? "portable" : "installer" }, cancellation)
             .ConfigureAwait(false);
         UpdateManifest? manifest = null;
