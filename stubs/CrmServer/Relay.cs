@@ -5,7 +5,8 @@ using System.Net.WebSockets;
 namespace Crm.RemoteControl.Stubs;
 
 /// <summary>Passes one session's messages unchanged between its viewer and its host. A new socket
-/// for a role replaces the old one; a message sent while the other side is absent is dropped.</summary>
+/// for a role replaces the old one; a message sent while the other side is absent is dropped. Each
+/// viewer socket that joins is announced to the host with [7], so the host speaks again.</summary>
 sealed class RelayPair
 {
     private readonly object gate = new();
@@ -22,6 +23,7 @@ sealed class RelayPair
         }
         replaced?.Socket.Abort();
         var other = role == "viewer" ? "host" : "viewer";
+        if (role == "viewer" && Find(other) is { } host) await host.SendAsync([7], WebSocketMessageType.Binary);
         var buffer = new byte[64 * 1024];
         using var message = new MemoryStream();
         try
