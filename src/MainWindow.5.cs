@@ -36,8 +36,9 @@ public sealed partial class MainWindow : Window
         if (savedComputer is null && (remoteId ?? targetId.Text).Trim().Length == 0) throw new InvalidOperationException(L.T("Saisissez l’identifiant du bloc 2 du PC distant."));
         var connectedId = savedComputer?.DeviceId ?? (remoteId ?? targetId.Text).Trim();
         // Matching is ordinal and case-sensitive, so IDs that differ only in case open separate
-        // viewers.
-        var existing = Application.Current?.Windows.OfType<ViewerWindow>().FirstOrDefault(window => string.Equals(window.RemoteId, connectedId, StringComparison.Ordinal));
+        // viewers; a window whose session has finished is left for a new session.
+        var connectedSession = new ConnectedSession { connectedId = connectedId };
+        var existing = Application.Current?.Windows.OfType<ViewerWindow>().FirstOrDefault(connectedSession.IsConnectedViewer);
         if (existing is not null)
         {
             if (existing.WindowState == WindowState.Minimized) existing.WindowState = WindowState.Normal;

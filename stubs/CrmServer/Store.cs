@@ -73,6 +73,8 @@ sealed class Store
     public const int SavedComputers = 6;
     public readonly Dictionary<string, Device> Devices = [];
     public readonly Dictionary<string, Session> Sessions = [];
+    /// <summary>Sessions that have ended, kept so that their viewer and host may end them again.</summary>
+    public readonly Dictionary<string, Session> Ended = [];
     public readonly Dictionary<string, AccessRequest> Requests = [];
 
     public static string NewId() => Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16));
@@ -90,6 +92,7 @@ sealed class Store
     public void End(Session session)
     {
         Sessions.Remove(session.Id);
+        Ended[session.Id] = session;
         session.Relay.CloseAll();
     }
 
