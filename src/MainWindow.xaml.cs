@@ -294,6 +294,9 @@ public sealed partial class MainWindow : Window
         // temporary access disabled.
         if (quick) await RotateAsync(); else await DisableTemporaryAsync();
         SetActivated(true);
+        // Installed mode reads the new licence's holder, term and private-server right, as the
+        // start does.
+        if (!quick) await LoadLicenceDetailsAsync();
         BeginHosting();
         status.Text = "";
     }

@@ -35,7 +35,7 @@ public sealed class ViewerWindow : Window
     int snapshotRecovery;
     public object AssistantState()
         => new { sessionId = ViewId, computerId = RemoteId, computerName = RemoteName, display = SelectedDisplayName, finished, canControl,
-            sharedSession = sharedControl, screenReady = displayReady && bitmap is not null && !finished, hasRecentVideo = DateTime.UtcNow - lastFrame > TimeSpan.FromSeconds(2) };
+            sharedSession = sharedControl, screenReady = displayReady && bitmap is not null && !finished, hasRecentVideo = DateTime.UtcNow - lastFrame <= TimeSpan.FromSeconds(2) };
     public object AssistantScreenshot()
     {
         // Assistant input is refused unless the view is live: a frame arrived in the last two
