@@ -100,11 +100,8 @@ public static class CrmServer
         Post("sessions/end", c =>
         {
             // A session that has already ended (its host stopped receiving, say) ends again for its
-            // participants; one that never existed or belongs to others is unknown.
-            var sessionId = c.Text("sessionId");
-            if (store.Ended.GetValueOrDefault(sessionId) is { } ended && (ended.ViewerId == c.Device.Id || ended.HostId == c.Device.Id))
-                return new { };
-            store.End(store.Participant(c.Device, sessionId));
+            // participants.
+            store.End(store.Participant(c.Device, c.Text("sessionId"), ended: true));
             return new { };
         });
         Post("sessions/recover", c =>

@@ -83,9 +83,10 @@ sealed class Store
 
     public IEnumerable<Session> Hosted(Device device) => Sessions.Values.Where(session => session.HostId == device.Id);
 
-    /// <summary>The session when the device takes part in it, in the role if one is given.</summary>
-    public Session Participant(Device device, string sessionId, string? role = null) =>
-        Sessions.TryGetValue(sessionId, out var session)
+    /// <summary>The session when the device takes part in it, in the role if one is given; an ended
+    /// session counts only when asked for.</summary>
+    public Session Participant(Device device, string sessionId, string? role = null, bool ended = false) =>
+        (Sessions.TryGetValue(sessionId, out var session) || (ended && Ended.TryGetValue(sessionId, out session)))
         && ((role != "host" && session.ViewerId == device.Id) || (role != "viewer" && session.HostId == device.Id))
             ? session : throw new Refusal(404, "Unknown session.");
 
