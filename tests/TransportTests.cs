@@ -78,8 +78,11 @@ public sealed class RelayConnectionTests(ServiceFixture service)
         try { Assert.Null(await dropped); }
         catch (WebSocketException) { }
 
-        await viewer.SendAsync([WireProtocol.Ready], timeout.Token);
-        Assert.Equal(new byte[] { WireProtocol.Ready }, await host.ReceiveAsync(timeout.Token));
+        // The recovered viewer's own packet reaches the host, after the relay's [7] announcements.
+        await viewer.SendAsync(RemoteInput.Packet(1, 0, 0, 1), timeout.Token);
+        byte[]? received;
+        do received = await host.ReceiveAsync(timeout.Token); while (received is [WireProtocol.Ready]);
+        Assert.Equal(RemoteInput.Packet(1, 0, 0, 1), received);
         await host.SendAsync([WireProtocol.Video, 1], timeout.Token);
         Assert.Equal(new byte[] { WireProtocol.Video, 1 }, await pending);
     }
