@@ -103,9 +103,9 @@ public sealed class FileTransferWindow : Window
         // token.
         Closing += (_, _) => { transfer?.Cancel(); lifetime.Cancel(); };
         session.Status += SessionStatus;
-        // Unsubscribes so the session, which can outlive this window, stops holding and calling
-        // into it.
-        Closed += (_, _) => session.Status -= SessionStatus;
+        // Unsubscribes and releases lifetime's link to the session token, so the session, which
+        // can outlive this window, stops holding and calling into it.
+        Closed += (_, _) => { session.Status -= SessionStatus; lifetime.Dispose(); };
         status.Text = L.T("Les fichiers existants sont conservés ; les copies reçoivent un nouveau nom.");
     }
     /// <summary>

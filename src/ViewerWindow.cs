@@ -472,15 +472,15 @@ public sealed class ViewerWindow : Window
             // A release is sent even if the pointer has left the image, as long as input is still
             // active, so a press is not left held.
             if (!inputActive || button is < 1 or > 3) return;
-            await Send(RemoteInput.Packet(2, 0, 0, Button(e.ChangedButton)));
             e.Handled = true;
+            await Send(RemoteInput.Packet(2, 0, 0, Button(e.ChangedButton)));
         };
         screen.PreviewMouseWheel += async (_, e) =>
         {
             if (!inputActive) return;
             // The wheel delta is clamped to ±1200, ten notches.
-            await Send(RemoteInput.Packet(3, 0, 0, Math.Clamp(e.Delta, -1200, 1200)));
             e.Handled = true;
+            await Send(RemoteInput.Packet(3, 0, 0, Math.Clamp(e.Delta, -1200, 1200)));
         };
         screen.PreviewKeyDown += async (_, e) =>
         {
@@ -488,15 +488,15 @@ public sealed class ViewerWindow : Window
             // Keys are forwarded only while the pointer is over the image and the window is
             // active. Virtual key codes outside 1..254 are ignored.
             if (!inputActive || !screen.IsMouseOver || !IsActive || key is < 1 or > 254) return;
-            await Send(RemoteInput.Packet(4, 0, 0, key));
             e.Handled = true;
+            await Send(RemoteInput.Packet(4, 0, 0, key));
         };
         screen.PreviewKeyUp += async (_, e) =>
         {
             int key = KeyInterop.VirtualKeyFromKey(e.Key == Key.System ? e.SystemKey : e.Key);
             if (!inputActive || !screen.IsMouseOver || !IsActive || key is < 1 or > 254) return;
-            await Send(RemoteInput.Packet(5, 0, 0, key));
             e.Handled = true;
+            await Send(RemoteInput.Packet(5, 0, 0, key));
         };
         screen.MouseLeave += async (_, _) => await ReleaseInput();
         screen.LostKeyboardFocus += async (_, _) => await ReleaseInput();
