@@ -117,8 +117,8 @@ public sealed class FileTransferWindow : Window
     {
         var paths = selected ?? source.Selected();
         // Only one transfer runs at a time; a second Send, Receive or paste while one is active is
-        // ignored, as is an empty selection.
-        if (paths.Length == 0 || transfer != null) return;
+        // ignored, as is an empty selection or a destination pane with no folder open (above a root).
+        if (paths.Length == 0 || transfer != null || destination.Path.Length == 0) return;
         // Linked to the window lifetime, so closing the window or ending the session also stops
         // the running transfer; Cancel stops only this one.
         using var operation = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
@@ -132,7 +132,7 @@ public sealed class FileTransferWindow : Window
             await destination.Navigate(destination.Path); await source.Navigate(source.Path);
         }
         catch (OperationCanceledException) { Report(L.T("Transfert annulé.")); }
-        catch (Exception ex) when (ex is IOException
+        catch (Exception ex) when (ex is IOException or ObjectDisposedException
             or InvalidDataException or UnauthorizedAccessException or ArgumentException
             or HttpRequestException or WebSocketException or TimeoutException) { Report(L.T("Le transfert a échoué. Vérifiez les fichiers, l’espace disponible et réessayez.")); }
         finally { send.IsEnabled = receive.IsEnabled = true; cancel.IsEnabled = false; transfer = null; }
