@@ -107,7 +107,7 @@ public sealed class ViewerWindow : Window
             if (name == "take_control")
             {
                 if (!sharedControl) throw new ArgumentException("Update both applications before assistant control.");
-                await SendAssistant([14, 1], cancellation);
+                await SendAssistant([WireProtocol.ControlRequest, 1], cancellation);
                 return AssistantTools.Text(new { ok = true, note = "Check list_sessions for control ownership before input." });
             }
             RequireAssistantInput(args);
@@ -181,9 +181,9 @@ public sealed class ViewerWindow : Window
     async Task SendAssistant(byte[] packet, CancellationToken cancellation)
     {
         if (finished || stop.IsCancellationRequested) throw new ArgumentException("Session is closed.");
-        // Button-up packets carry the display generation when several displays exist. The host can
+        // Input packets carry the display generation when several displays exist. The host can
         // then match them to the screen the input was aimed at.
-        if (multipleDisplays && packet[0] == 2)
+        if (multipleDisplays && packet[0] == WireProtocol.Input)
             packet = RemoteDisplays.InputPacket(displayGeneration, packet);
         using CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(stop.Token, cancellation);
         // If the connection recovered while the packet was in flight, the action is reported as
@@ -324,13 +324,13 @@ public sealed class ViewerWindow : Window
             SelectedIndex = 0, MinWidth = 140, Margin = new(8), VerticalAlignment = VerticalAlignment.Center };
         DockPanel.SetDock(quality, Dock.Right);
         header.Children.Add(quality); quality.Visibility = enhanced ? Visibility.Visible : Visibility.Collapsed;
-        quality.SelectionChanged += async (_, _) => await Send([5, (byte)quality.SelectedIndex]);
+        quality.SelectionChanged += async (_, _) => await Send([WireProtocol.Quality, (byte)quality.SelectedIndex]);
         DockPanel.SetDock(soloControlButton, Dock.Right);
         header.Children.Add(soloControlButton);
         soloControlButton.Click += async (_, _) =>
         {
             await ReleaseInput();
-            await Send([14, 1]);
+            await Send([WireProtocol.ControlRequest, 1]);
         };
         saveStatus.Text = RemoteName; saveStatus.ToolTip = deviceId; saveStatus.MaxWidth = 160;
         saveStatus.Foreground = Brushes.White; saveStatus.VerticalAlignment = VerticalAlignment.Center;
@@ -349,7 +349,7 @@ public sealed class ViewerWindow : Window
         controlButton.Content = L.T("Prendre le contrôle"); controlButton.Click += async (_, _) =>
         {
             await ReleaseInput();
-            await Send([14, canControl ? (byte)0 : (byte)1]);
+            await Send([WireProtocol.ControlRequest, canControl ? (byte)0 : (byte)1]);
         };
         DockPanel.SetDock(controlButton, Dock.Right);
         controlBar.Children.Add(controlButton); controlBar.Children.Add(participants);
@@ -659,7 +659,7 @@ public sealed class ViewerWindow : Window
         // on and is the most recently activated viewer.
         bool active = !finished && canControl && clipboardToggle.IsChecked == true && clipboardOwner == this;
         clipboard?.SetEnabled(active);
-        if (clipboard is not null) await Send([6, active ? (byte)1 : (byte)0]);
+        if (clipboard is not null) await Send([WireProtocol.ClipboardMode, active ? (byte)1 : (byte)0]);
     }
     async Task ApplyControlState(HostControlState state)
     {
@@ -715,7 +715,7 @@ public sealed class ViewerWindow : Window
     {
         // The send is skipped once the session has stopped.
         if (stop.IsCancellationRequested) return;
-        if (multipleDisplays && packet.Length != 0 && packet[0] == 2)
+        if (multipleDisplays && packet.Length != 0 && packet[0] == WireProtocol.Input)
             packet = RemoteDisplays.InputPacket(displayGeneration, packet);
         try { await relay.SendAsync(packet, stop.Token); }
         catch (Exception exception) when (exception is not OutOfMemoryException)
@@ -775,10 +775,10 @@ public sealed class ViewerWindow : Window
         {
             while (!stop.IsCancellationRequested)
             {
-                byte[]? data = await relay.ReceiveAsync(stop.Token, 4 * 1024 * 1024);
+                byte[]? data = await relay.ReceiveAsync(stop.Token, WireProtocol.MaximumMessageBytes);
                 if (data is null) break;
                 // Control state messages are limited to 2048 bytes before JSON parsing.
-                if (sharedControl && data.Length > 1 && data[0] == 15)
+                if (sharedControl && data.Length > 1 && data[0] == WireProtocol.ControlState)
                 {
                     if (data.Length > 2048) throw new InvalidDataException();
                     HostControlState state = JsonSerializer.Deserialize<HostControlState>(data.AsSpan(1))
@@ -789,19 +789,19 @@ public sealed class ViewerWindow : Window
                 // Message types: 12 and 13 are file transfer, 9 is the display catalog, 4 and 8
                 // are clipboard. Anything else must be a video frame, type 1, with a 9-byte header
                 // of type, width and height.
-                if (files is not null && data.Length != 0 && data[0] is >= 12 and <= 13) files.Receive(data);
-                else if (multipleDisplays && data.Length != 0 && data[0] == 9)
+                if (files is not null && data.Length != 0 && data[0] is WireProtocol.FileRequest or WireProtocol.FileResponse) files.Receive(data);
+                else if (multipleDisplays && data.Length != 0 && data[0] == WireProtocol.DisplayCatalog)
                 {
                     RemoteDisplayCatalog catalog = RemoteDisplays.ReadCatalog(data);
                     await Dispatcher.InvokeAsync(() => ApplyDisplayCatalog(catalog));
                 }
-                else if (data.Length != 0 && (data[0] == 4 || data[0] == 8))
+                else if (data.Length != 0 && (data[0] == WireProtocol.Clipboard || data[0] == WireProtocol.ClipboardAck))
                 {
                     if (clipboard is not null) await clipboard.ApplyAsync(data);
                 }
                 else
                 {
-                    if (data.Length < 10 || data[0] != 1) throw new InvalidDataException();
+                    if (data.Length < 10 || data[0] != WireProtocol.Video) throw new InvalidDataException();
                     int incomingWidth = BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(1));
                     int incomingHeight = BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(5));
                     WireProtocol.ValidateDimensions(incomingWidth, incomingHeight);

@@ -5,6 +5,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Crm.RemoteControl.Client;
 using Crm.RemoteControl.Files;
+using Crm.RemoteControl.Transport;
 
 namespace Crm.RemoteControl.Windows;
 
@@ -66,7 +67,7 @@ public sealed class SessionClipboard : IDisposable
     /// <summary>Takes a [4] text from the other end onto this clipboard and acknowledges it with [8].</summary>
     public async Task ApplyAsync(byte[] packet)
     {
-        if (packet.Length < 2 || packet[0] != 4)
+        if (packet.Length < 2 || packet[0] != WireProtocol.Clipboard)
         {
             return;
         }
@@ -94,7 +95,7 @@ public sealed class SessionClipboard : IDisposable
         });
         if (applied)
         {
-            await send([8], stop.Token);
+            await send([WireProtocol.ClipboardAck], stop.Token);
         }
     }
 
@@ -171,7 +172,7 @@ public sealed class SessionClipboard : IDisposable
     {
         try
         {
-            await send([4, .. Encoding.UTF8.GetBytes(text)], stop.Token);
+            await send([WireProtocol.Clipboard, .. Encoding.UTF8.GetBytes(text)], stop.Token);
         }
         catch (Exception error)
         {

@@ -87,7 +87,7 @@ public sealed class ViewerConnectionGroup
                     // An empty packet is rejected here, and the catch below turns it into a
                     // failure on every view queue.
                     if (packet.Length == 0) throw new InvalidDataException();
-                    if (packet[0] == 16)
+                    if (packet[0] == DisplayStreamProtocol.Stream)
                     {
                         DisplayStreamProtocol.Validate(
                             packet,
@@ -230,7 +230,7 @@ public sealed class ViewerConnectionGroup
         public Task SendAsync(byte[] packet, CancellationToken cancellation) =>
             owner.SendAsync(this, packet, cancellation);
 
-        public async Task<byte[]?> ReceiveAsync(CancellationToken cancellation, int maximum = 4194304)
+        public async Task<byte[]?> ReceiveAsync(CancellationToken cancellation, int maximum = WireProtocol.MaximumMessageBytes)
         {
             owner.StartReading();
             using CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(
