@@ -73,11 +73,11 @@ public sealed partial class MainWindow : Window
         copy.Click += async (_, _) =>
         {
             // Checked again because the value delegate may not return exactly the field text.
-            var value2 = value();
-            if (string.IsNullOrWhiteSpace(value2) || value2 is "—" || value2 == L.T("Utilisé — session en cours")) return;
+            var text = value();
+            if (string.IsNullOrWhiteSpace(text) || text is "—" || text == L.T("Utilisé — session en cours")) return;
             try
             {
-                Clipboard.SetText(value2);
+                Clipboard.SetText(text);
                 copy.Content = GlyphIcon("\uE73E");
                 copy.ToolTip = L.T("Copié");
                 // The copied icon stays for 1.2 seconds before the copy icon returns.
@@ -164,7 +164,7 @@ public sealed partial class MainWindow : Window
             pairingClient.OperatorId = approved.GetProperty("operatorId").GetString();
             pairingClient.OperatorToken = approved.GetProperty("token").GetString();
             if (approved.TryGetProperty("licenseId", out var approvedLicence)) licenseId = approvedLicence.GetString();
-            var existing = quick ? (DeviceIdentity?)null : IdentityStore.Load();
+            var existing = quick ? null : IdentityStore.Load();
             DeviceIdentity identity;
             // The saved identity is reused only when both its licence and its origin match the
             // approval. Otherwise a new device is registered. Quick mode never loads or saves an
@@ -330,7 +330,7 @@ public sealed partial class MainWindow : Window
         var agent = new HostAgent(crm!);
         // StatusChanged fires on the agent's thread, so the text is marshalled to the UI
         // dispatcher.
-        agent.StatusChanged += text => Dispatcher.BeginInvoke(() => this.status.Text = text);
+        agent.StatusChanged += text => Dispatcher.BeginInvoke(() => status.Text = text);
         hosting = Task.Run(() => agent.RunAsync(hostStop.Token));
     }
     private async Task RotateAsync() => await RotateTemporaryAsync(false);

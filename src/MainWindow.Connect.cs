@@ -47,10 +47,10 @@ public sealed partial class MainWindow : Window
         // A leftover session for this ID is ended before a new one is posted, so only one cleanup
         // per ID is kept in viewerSessions.
         if (viewerSessions.TryGetValue(connectedId, out var previousCleanup)) await previousCleanup.EndAsync();
-        var sessionClient = crm; JsonElement session;
+        var sessionClient = crm;
         // Automatic saved computers are addressed by their saved Id with no password; the others
         // use the device ID and the typed or given password.
-        session = await sessionClient.PostAsync("sessions", savedComputer is { Automatic: true } ? (object)new { partnerDeviceId = savedComputer.Id } : new { targetDeviceId = connectedId, targetPassword = remotePassword ?? targetPassword.Password }, cancellation);
+        var session = await sessionClient.PostAsync("sessions", savedComputer is { Automatic: true } ? (object)new { partnerDeviceId = savedComputer.Id } : new { targetDeviceId = connectedId, targetPassword = remotePassword ?? targetPassword.Password }, cancellation);
         if (!assistant) targetPassword.Clear();
         // A history write failure is only recorded, because the session already exists and must
         // not be dropped over it.
@@ -75,12 +75,12 @@ public sealed partial class MainWindow : Window
             await relay.ConnectAsync(session.GetProperty("relayUrl").GetString()!, crm.Origin.ToString(), session.GetProperty("sessionId").GetString()!, "viewer", session.GetProperty("ticket").GetString()!, cancellation, modern);
             // Recovery asks the server for a fresh relay ticket for the same session; a failed
             // request faults the task when Result is read.
-            if (modern) relay.AllowRecovery(assistCancellation => sessionClient.PostAsync("sessions/recover", new
+            if (modern) relay.AllowRecovery(recoveryCancellation => sessionClient.PostAsync("sessions/recover", new
             {
                 sessionId = session.GetProperty("sessionId").GetString()!,
                 preparationId = session.GetProperty("preparationId").GetString()!,
                 deviceToken = crm.DeviceToken,
-            }, assistCancellation).ContinueWith(response => response.Result.GetProperty("ticket").GetString()!, assistCancellation));
+            }, recoveryCancellation).ContinueWith(response => response.Result.GetProperty("ticket").GetString()!, recoveryCancellation));
             var displayName = session.TryGetProperty("targetName", out var targetName) ? targetName.GetString() : savedComputer?.Name;
             cancellation.ThrowIfCancellationRequested();
             var viewer = CreateSessionViewer(relay, connectedId, sessionClient, session, cleanup, displayName, modern ? protocol.GetInt32() : 1, savedComputer is not null || computerEntries.Any(computer => EquivalentComputerIds(computer.DeviceId, connectedId)));

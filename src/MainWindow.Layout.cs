@@ -245,14 +245,13 @@ public sealed partial class MainWindow : Window
             activation.Children.Add(codec);
             activation.Children.Add(status);
         }
-        var columns = controlPanels;
-        columns.ColumnDefinitions.Add(new ColumnDefinition());
-        if (!quick) columns.ColumnDefinitions.Add(new ColumnDefinition());
-        body.Children.Add(columns);
+        controlPanels.ColumnDefinitions.Add(new ColumnDefinition());
+        if (!quick) controlPanels.ColumnDefinitions.Add(new ColumnDefinition());
+        body.Children.Add(controlPanels);
         // In full mode the left column gets a 14 px right gap from the connect column. In quick
         // mode there is one column and no gap.
         var left = new Grid { Margin = new Thickness(0, 0, quick ? 0 : 14, 0) };
-        columns.Children.Add(left);
+        controlPanels.Children.Add(left);
 
         var receive = Card(left, "2. " + L.T("Autoriser la prise en main de ce PC"), out receiveHeading);
         receive.Children.Add(Label(L.T("Votre identifiant")));
@@ -299,7 +298,7 @@ public sealed partial class MainWindow : Window
         {
             var right = new Grid();
             Grid.SetColumn(right, 1);
-            columns.Children.Add(right);
+            controlPanels.Children.Add(right);
             var connect = Card(right, "3. " + L.T("Prendre la main sur un PC"), out connectHeading);
             connect.Children.Add(Label(L.T("Identifiant du PC distant")));
             connect.Children.Add(targetId);

@@ -167,7 +167,7 @@ async Task ShowActivationQrAsync(Window owner)
 		remaining.Text=left<=0?L.T("Ce QR code a expiré. Fermez la fenêtre puis recommencez."):string.Format(L.T("Expire dans {0}:{1:00}"),left/60,left%60);
 		if(left<=0)timer.Stop();
 	}
-	copy.Click+=(_,_)=>Crm.RemoteControl.Windows.ClipboardText.Set(link);
+	copy.Click+=(_,_)=>ClipboardText.Set(link);
 	// Ticking once before Start fills the countdown immediately instead of after the first second;
 	// closing the dialog stops the timer.
 	timer.Tick+=Tick;dialog.Closed+=(_,_)=>timer.Stop();Tick(null,EventArgs.Empty);timer.Start();
@@ -239,7 +239,7 @@ void StartAssistantConnector()
 	{
 	assistantServer=new(assistantToken,(name,args,ct)=>
 		Dispatcher.InvokeAsync(()=>CallAssistant(name,args,ct)).Task.Unwrap(),27752);
-		if(AssistantConfiguration.ConfigureCodex(assistantToken,true))Crm.RemoteControl.Assistant.CodexRefresh.TryAsync();
+		if(AssistantConfiguration.ConfigureCodex(assistantToken,true))CodexRefresh.TryAsync();
 	}
 }
 void AddAssistantOptions(Panel panel)
@@ -283,7 +283,7 @@ void AddAssistantOptions(Panel panel)
 			{
 				assistantServer?.Dispose();assistantServer=null;assistantToken=null;AssistantConfiguration.Disable();AssistantConfiguration.ConfigureCodex("",false);
 			}
-			var applied=await Crm.RemoteControl.Assistant.CodexRefresh.TryAsync();
+			var applied=await CodexRefresh.TryAsync();
 			notice.Text=L.T(assistant.IsChecked!=true?"Connecteur désactivé.":applied?"Codex configuré. Actualisation automatique demandée.":"Codex configuré automatiquement. S’il ne détecte pas le connecteur, redémarrez Codex.");
 		}
 		catch(Exception ex)when(ex is not OutOfMemoryException)

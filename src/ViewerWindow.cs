@@ -203,7 +203,7 @@ public sealed class ViewerWindow : Window
     public void UpdateRemoteName(string? name)
     {
         if (string.IsNullOrWhiteSpace(name)) return;
-        RemoteName = name.Trim(); saveStatus.Text = RemoteName;
+        RemoteName = name.Trim(); remoteNameLabel.Text = RemoteName;
         Title = "VELRILOR — " + RemoteName + " — " + (openDisplayWindow is null || displayCatalog is null
             ? L.T("Fermez cette fenêtre pour terminer") : L.T("Écran") + " " + (displayCatalog.Selected + 1));
     }
@@ -217,7 +217,7 @@ public sealed class ViewerWindow : Window
     readonly Button soloControlButton = new() { Content = L.T("Prendre le contrôle"), Padding = new(10, 5, 10, 5), Margin = new(8), Visibility = Visibility.Collapsed };
     readonly TextBlock participants = new() { Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center, Margin = new(8) };
     readonly CheckBox clipboardToggle = new() { IsChecked = true, Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center, Margin = new(12, 0, 12, 0) };
-    readonly TextBlock saveStatus = new();
+    readonly TextBlock remoteNameLabel = new();
     readonly Image screen = new() { Stretch = Stretch.Uniform, Focusable = true, Cursor = Cursors.Arrow };
     readonly IViewerConnection relay;
     readonly CancellationTokenSource stop = new();
@@ -332,14 +332,14 @@ public sealed class ViewerWindow : Window
             await ReleaseInput();
             await Send([WireProtocol.ControlRequest, 1]);
         };
-        saveStatus.Text = RemoteName; saveStatus.ToolTip = deviceId; saveStatus.MaxWidth = 160;
-        saveStatus.Foreground = Brushes.White; saveStatus.VerticalAlignment = VerticalAlignment.Center;
-        saveStatus.Margin = new(14, 0, 8, 0); saveStatus.TextTrimming = TextTrimming.CharacterEllipsis;
+        remoteNameLabel.Text = RemoteName; remoteNameLabel.ToolTip = deviceId; remoteNameLabel.MaxWidth = 160;
+        remoteNameLabel.Foreground = Brushes.White; remoteNameLabel.VerticalAlignment = VerticalAlignment.Center;
+        remoteNameLabel.Margin = new(14, 0, 8, 0); remoteNameLabel.TextTrimming = TextTrimming.CharacterEllipsis;
         // Clears the header built above and rebuilds it with the name on the left and the actions
         // in one wrapping panel. Every button added earlier is re-added there.
         header.Children.Clear();
-        DockPanel.SetDock(saveStatus, Dock.Left);
-        header.Children.Add(saveStatus);
+        DockPanel.SetDock(remoteNameLabel, Dock.Left);
+        header.Children.Add(remoteNameLabel);
         WrapPanel rightActions = new() { HorizontalAlignment = System.Windows.HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center };
         foreach (UIElement action in new UIElement[] { displayButtons, quality, clipboardToggle, saveButton, transfer, lockWindowsButton, soloControlButton })
             rightActions.Children.Add(action);
@@ -517,13 +517,13 @@ public sealed class ViewerWindow : Window
             if (enhanced)
             {
                 clipboard = new SessionClipboard((packet, ct) => relay.SendAsync(packet, ct), files);
-                clipboard.ImageTransferFailed += text => Dispatcher.BeginInvoke(new Action(() => ShowSaveFeedback(text, true)));
-                clipboard.ImageTransferStatus += text => Dispatcher.BeginInvoke(new Action(() =>
+                clipboard.ImageTransferFailed += text => Dispatcher.BeginInvoke(() => ShowSaveFeedback(text, true));
+                clipboard.ImageTransferStatus += text => Dispatcher.BeginInvoke(() =>
                 {
                     inputHint.Text = text;
                     if (saveFeedback.Text.StartsWith("Image clipboard transfer failed.", StringComparison.Ordinal))
                         saveFeedbackPanel.Visibility = Visibility.Collapsed;
-                }));
+                });
                 await UpdateClipboardFocus();
             }
             // The receive loop runs off the UI thread. Its end, for any reason, finishes the
