@@ -6,7 +6,7 @@ namespace Crm.RemoteControl.Transport;
 /// int32 LE width, int32 LE height, then the encoded frame bytes.</summary>
 public static class WireProtocol
 {
-    /// <summary>Largest peer message accepted by either endpoint before view selection.</summary>
+    /// <summary>Largest peer message accepted by either endpoint.</summary>
     public const int MaximumMessageBytes = 4 * 1024 * 1024;
     public const byte Video = 1, Input = 2, Stop = 3;
     public const byte Clipboard = 4;
@@ -14,19 +14,19 @@ public static class WireProtocol
     public const byte ClipboardAck = 8;
     /// <summary>Display topology request/response.</summary>
     public const byte DisplayCatalog = 9;
-    /// <summary>Selected desktop override for those input gestures that still carry its index.</summary>
+    /// <summary>The viewer's choice of display: [10][generation][index].</summary>
     public const byte DisplaySelect = 10;
-    /// <summary>Authoritative monitor-frame pointer command that cannot cross a selector update.</summary>
+    /// <summary>Input aimed at one display generation: [11][generation] + an input packet.</summary>
     public const byte DisplayInput = 11;
     /// <summary>Small viewer-initiated file browser command.</summary>
     public const byte FileRequest = 12;
-    /// <summary>Small client-initiated file browser response.</summary>
+    /// <summary>Small host reply to a file browser command.</summary>
     public const byte FileResponse = 13;
-    /// <summary>Binary viewer service/config command carried on its own relay.</summary>
+    /// <summary>A viewer takes [1] or releases [0] mouse and keyboard control.</summary>
     public const byte ControlRequest = 14;
-    /// <summary>Client-authenticated service/config status visible to viewers.</summary>
+    /// <summary>The host's control state (JSON of HostControlState), sent to each viewer.</summary>
     public const byte ControlState = 15;
-    /// <summary>Largest complete control message relayed by the rendezvous.</summary>
+    /// <summary>Largest control message accepted, such as a display catalog.</summary>
     public const int MaximumControlBytes = 64 * 1024;
 
     public static byte[] VideoPacket(int width, int height, byte[] frame)
@@ -46,8 +46,7 @@ public static class WireProtocol
     public static void ValidateDimensions(int width, int height)
     {
         // Both sides must be even, between 2 and 4096, with at most 9,000,000 pixels; for example
-        // 4096×2160 is rejected at 8,847,360 pixels only if an odd side appears, so it passes,
-        // while 4096×4096 (16,777,216) fails.
+        // 4096×2160 (8,847,360 pixels) passes, while 4096×4096 (16,777,216) fails.
         if (width < 2 || height < 2 || width > 4096 || height > 4096 || (long)width * height > 9_000_000 ||
             (width & 1) != 0 || (height & 1) != 0)
             throw new InvalidDataException("Dimensions vidéo invalides.");
